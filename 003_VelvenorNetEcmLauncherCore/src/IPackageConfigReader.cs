@@ -1,0 +1,10 @@
+namespace Velvenor.NetEcm.Launcher.Core
+{
+    /// <summary>
+    /// Reads a package definition from the given path.
+    /// </summary>
+    public interface IPackageConfigReader
+    {
+        PackageConfig Read(string path, LauncherAppConfig launcherAppConfig);
+    }
+}
