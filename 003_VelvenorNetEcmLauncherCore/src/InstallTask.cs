@@ -112,7 +112,7 @@ namespace Velvenor.NetEcm.Launcher.Core
 
             // read restore informations from registry:
             bool success = registryManager.ReadRegistryValues(
-                out lastAction, out lastTaskStatus, out lastInstallExitCode);
+                ref lastAction, ref lastTaskStatus, ref lastInstallExitCode);
             if (success)
             {
                 // validate restore informations:

@@ -4,6 +4,9 @@ using System.Threading;
 using log4net;
 using Velvenor.NetEcm.Launcher.Core;
 
+// log4net reads its settings from the exe's configuration file.
+[assembly: log4net.Config.XmlConfigurator]
+
 namespace Velvenor.NetEcm.Launcher
 {
     /// <summary>
@@ -64,7 +67,7 @@ namespace Velvenor.NetEcm.Launcher
                     {
                         // The mutex is held for the whole of Exec, so this branch is taken for any
                         // start that overlaps a running launch.
-                        exitCode = (int)ExitCode.AppMultiExec;
+                        exitCode = (int)ExitCode.ERROR_ANOTHER_INSTANCE_ALREADY_RUNNING;
                         log.Error("Another instance already running");
                     }
                 }
@@ -76,18 +79,18 @@ namespace Velvenor.NetEcm.Launcher
                 // error as unexpected.
                 if (ex.Message.Contains(appGuid))
                 {
-                    exitCode = (int)ExitCode.AppMultiExec;
+                    exitCode = (int)ExitCode.ERROR_ANOTHER_INSTANCE_ALREADY_RUNNING;
                     log.Error("Another instance already running", ex);
                 }
                 else
                 {
-                    exitCode = (int)ExitCode.AppUnexpectedError;
+                    exitCode = (int)ExitCode.UNEXPECTED_ERROR;
                     log.Error("Unexpected error", ex);
                 }
             }
             catch (Exception ex)
             {
-                exitCode = (int)ExitCode.AppUnexpectedError;
+                exitCode = (int)ExitCode.UNEXPECTED_ERROR;
                 log.Error("Unexpected error", ex);
             }
 
