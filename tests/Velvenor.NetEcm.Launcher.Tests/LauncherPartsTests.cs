@@ -115,7 +115,7 @@ namespace Velvenor.NetEcm.Launcher.Tests
         {
             var config = new OpenProcessHandlerConfig(true, 60, "OpenProcessHandler.exe");
             Assert.IsType<FreeOpenProcessHandler>(OpenProcessHandlerFactory.Create(new KeyData(EditionType.FreeWare), config));
-            Assert.IsType<OpenProcessHandler>(OpenProcessHandlerFactory.Create(new KeyData((EditionType)1), config));
+            Assert.IsType<Core.OpenProcessHandler>(OpenProcessHandlerFactory.Create(new KeyData((EditionType)1), config));
         }
     }
 }
