@@ -13,15 +13,12 @@ namespace Velvenor.NetEcm.Launcher.Core
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        private OpenProcessHandlerConfig config;
-
         public FreeOpenProcessHandler(OpenProcessHandlerConfig config)
         {
             if (config == null)
             {
                 throw new ArgumentNullException("config");
             }
-            this.config = config;
         }
 
         public void ManageProcesses(MetadataInfo metadataInfo, IEnumerable<string> processNames)
