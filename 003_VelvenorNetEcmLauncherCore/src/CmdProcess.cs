@@ -54,8 +54,8 @@ namespace Velvenor.NetEcm.Launcher.Core
                 ProcessStartInfo psi = new ProcessStartInfo(config.Program, "/c " + args);
                 if (config.RunInHiddenMode)
                 {
-                    // Redirecting output requires UseShellExecute=false. The output is never read,
-                    // so a child that writes a lot could fill the pipe while WaitForExit blocks.
+                    // Redirecting output requires UseShellExecute=false. The output is read and
+                    // dropped below, so a child that writes a lot can't fill the pipe and block.
                     psi.RedirectStandardOutput = true;
                     psi.UseShellExecute = false;
                     psi.CreateNoWindow = true;
@@ -66,6 +66,10 @@ namespace Velvenor.NetEcm.Launcher.Core
                     String.Format("fileName='{0}' arguments='{1}'", psi.FileName, psi.Arguments));
                 using (Process p = Process.Start(psi))
                 {
+                    if (psi.RedirectStandardOutput)
+                    {
+                        p.BeginOutputReadLine();
+                    }
                     p.WaitForExit();
                     exitCode = p.ExitCode;
                 }

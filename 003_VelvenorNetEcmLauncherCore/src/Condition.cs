@@ -52,8 +52,7 @@ namespace Velvenor.NetEcm.Launcher.Core
             {
                 return false;
             }
-            // Resource is compared ignoring case, but GetHashCode below hashes it with case kept,
-            // so conditions that differ only in case are equal yet may hash differently.
+            // Resource is compared ignoring case, and GetHashCode below hashes it the same way.
             return
                 this.ConditionType == c.ConditionType &&
                 this.Resource.Equals(c.Resource, StringComparison.CurrentCultureIgnoreCase) &&
@@ -62,7 +61,8 @@ namespace Velvenor.NetEcm.Launcher.Core
 
         public override int GetHashCode()
         {
-            return (this.ConditionType.ToString() + this.Resource + this.Allowed.ToString()).GetHashCode();
+            return (this.ConditionType.ToString() + this.Allowed.ToString()).GetHashCode() ^
+                StringComparer.CurrentCultureIgnoreCase.GetHashCode(this.Resource);
         }
         #endregion
     }

@@ -29,9 +29,10 @@ namespace Velvenor.NetEcm.Launcher.Core
 
         public static InstallationType Parse(string value)
         {
-            // Calling ToUpper on null throws NullReferenceException rather than ArgumentException.
-            // The lookup is culture-sensitive, so "p" and "physical" are also accepted.
-            switch (value.ToUpper())
+            // Calling ToUpperInvariant on null throws NullReferenceException rather than
+            // ArgumentException. The lookup ignores case in every culture, so "p" and "physical"
+            // are also accepted.
+            switch (value.ToUpperInvariant())
             {
                 case @"P":
                 case @"PHYSICAL":

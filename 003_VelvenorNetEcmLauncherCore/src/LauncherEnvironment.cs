@@ -173,9 +173,9 @@ namespace Velvenor.NetEcm.Launcher.Core
 			lock (variables)
 			{
 				// Every occurrence of each declared variable is replaced, matching the marker
-				// case-insensitively, before process environment variables are expanded. A value
-				// that itself contains %name% of the same variable would be found again by the
-				// loop.
+				// case-insensitively, before process environment variables are expanded. The search
+				// goes on after the inserted value, so a value that itself contains %name% of the
+				// same variable is inserted once.
 				foreach (LauncherVariable variable in variables)
 				{
 					string varValue = string.Format("{0}{1}{0}", stringMarkVariable, variable.Name);
@@ -183,7 +183,7 @@ namespace Velvenor.NetEcm.Launcher.Core
 					while (index >= 0)
 					{
 						returnValue = returnValue.Substring(0, index) + variable.Value + returnValue.Substring(index + varValue.Length);
-						index = returnValue.IndexOf(varValue, StringComparison.OrdinalIgnoreCase);
+						index = returnValue.IndexOf(varValue, index + variable.Value.Length, StringComparison.OrdinalIgnoreCase);
 					}
 				}
 			}

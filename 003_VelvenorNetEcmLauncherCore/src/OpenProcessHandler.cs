@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
 using System.Xml;
 using System.Management;
 
@@ -114,7 +115,7 @@ namespace Velvenor.NetEcm.Launcher.Core
 			ref StartupInformation lpStartupInfo,
 			out ProcessInformation lpProcessInformation);
 
-		[DllImport("wtsapi32.dll", EntryPoint = "WTSQueryUserToken")]
+		[DllImport("wtsapi32.dll", EntryPoint = "WTSQueryUserToken", SetLastError = true)]
 		private static extern bool WTSQueryUserToken(
 			int sessionId,
 			out IntPtr phToken);
@@ -321,8 +322,12 @@ namespace Velvenor.NetEcm.Launcher.Core
 			{
 				log.Debug("Running in user context. Starting process for current user only.");
 				int sessionID = Process.GetCurrentProcess().SessionId;
-				// This token handle is closed by StartProcessAsUser after use.
-				IntPtr userToken = currentIdentity.Token;
+				// The identity owns its token handle, and StartProcessAsUser closes the handle it is
+				// given, so it gets a primary duplicate of the token.
+				IntPtr userToken = IntPtr.Zero;
+				SecurityAttributes sa = new SecurityAttributes();
+				sa.nLength = (uint)Marshal.SizeOf(sa);
+				DuplicateTokenEx(currentIdentity.Token, TOKEN_ASSIGN_PRIMARY | TOKEN_DUPLICATE | TOKEN_QUERY, ref sa, (int)SecurityImpersonationLevel.SecurityIdentification, (int)TokenType.TokenPrimary, ref userToken);
 				if (userToken != IntPtr.Zero)
 				{
 					log.DebugFormat("Starting process in session {0}.", sessionID);
@@ -334,8 +339,9 @@ namespace Velvenor.NetEcm.Launcher.Core
 		private static string EscapeArgument(object value)
 		{
 			string text = Convert.ToString(value);
-			// Only double quotes are escaped, so the value stays inside its quoted argument.
-			return string.IsNullOrEmpty(text) ? text : text.Replace("\"", "\\\"");
+			// Double quotes are escaped and the backslashes before them or at the end doubled, so
+			// the value stays inside its quoted argument. Example: a\"b\ becomes a\\\"b\\.
+			return string.IsNullOrEmpty(text) ? text : Regex.Replace(Regex.Replace(text, @"(\\*)""", @"$1$1\"""), @"(\\+)\z", "$1$1");
 		}
 
 		private static string EscapeWql(string value)
@@ -589,7 +595,7 @@ namespace Velvenor.NetEcm.Launcher.Core
 							string deploymentTypeID = dtNode.Attributes["Name"].Value;
 							uint revision = 0u;
 							// A missing or non-numeric version parses as 0, and such entries are
-							// not added as new deployment types.
+							// not added as new deployment types, nor recorded.
 							uint.TryParse(dtNode.Attributes["Version"].Value, out revision);
 							log.DebugFormat("Found deployment type ID: '{0}', Revision: '{1}'", deploymentTypeID, revision);
 							CcmDeploymentType deploymentType = jobData.DeploymentTypes
@@ -610,8 +616,11 @@ namespace Velvenor.NetEcm.Launcher.Core
 							}
 							// Records every job and application group referencing this deployment
 							// type, so one type can belong to several applications.
-							deploymentType.JobIDs.Add(jobID);
-							deploymentType.ApplicationGroupIDs.Add(application.GroupID);
+							if (deploymentType != null)
+							{
+								deploymentType.JobIDs.Add(jobID);
+								deploymentType.ApplicationGroupIDs.Add(application.GroupID);
+							}
 						}
 					}
 				}
@@ -643,7 +652,7 @@ namespace Velvenor.NetEcm.Launcher.Core
 							string			taskType	= (string)managementObj.Properties["TaskType"].Value;
 							string			userSID		= (string)managementObj.Properties["UserSid"].Value;
 							string[]		refJobs		= (string[])managementObj.Properties["RefJobs"].Value;
-							if (dt.JobIDs.Intersect(refJobs, StringComparer.InvariantCultureIgnoreCase).Count() > 0)
+							if (refJobs != null && dt.JobIDs.Intersect(refJobs, StringComparer.InvariantCultureIgnoreCase).Count() > 0)
 							{
 								log.DebugFormat("Found matching job IDs in CITask ID: '{0}', Revision: '{1}', TaskAction: '{2}', TaskType: '{3}', UserSid: '{4}'", dt.ID, dt.Revision, taskAction, taskType, userSID);
 								if ("Install".Equals(taskAction, StringComparison.InvariantCultureIgnoreCase))

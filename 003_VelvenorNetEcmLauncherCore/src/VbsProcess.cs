@@ -58,12 +58,11 @@ namespace Velvenor.NetEcm.Launcher.Core
                     filePath = Path.Combine(launcherEnvironment[LauncherEnvVarName.WorkDir], filePath);
                 }
 
-                // The path is quoted only when extra arguments follow, so with no arguments a path
-                // containing spaces is passed unquoted.
-                string arguments = filePath;
+                // The path is quoted, so a path containing spaces stays one argument.
+                string arguments = string.Format(@"""{0}""", filePath);
                 if (!string.IsNullOrEmpty(this.arguments))
                 {
-                    arguments = string.Format(@"""{0}"" {1}", arguments, launcherEnvironment.Expand(this.arguments));
+                    arguments = string.Format(@"{0} {1}", arguments, launcherEnvironment.Expand(this.arguments));
                 }
 
                 ProcessStartInfo psi = new ProcessStartInfo();

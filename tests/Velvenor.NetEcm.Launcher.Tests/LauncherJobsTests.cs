@@ -208,7 +208,7 @@ namespace Velvenor.NetEcm.Launcher.Tests
         [InlineData("Msp", "fix.msp", "msp", 0)]
         [InlineData("Script", "setup.sh", "#!/bin/sh\necho ran > ran.txt\nexit 0\n", 0)]
         [InlineData("PowerShell", "setup.ps1", "'ran' | Out-File ran.txt\nexit 0\n", 0)]
-        [InlineData("Vbs", "setup.vbs", "WScript.Quit 42\n", 42)]
+        [InlineData("Vbs", "my setup.vbs", "WScript.Quit 42\n", 42)]
         public void Install_OtherMainStepTypes(string type, string fileName, string content, int expectedExitCode)
         {
             WriteFile(fileName, content, executable: true);
@@ -223,6 +223,18 @@ namespace Velvenor.NetEcm.Launcher.Tests
             {
                 Assert.True(File.Exists(Path.Combine(packageDir, "ran.txt")));
             }
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task Install_HiddenCommandWritingMuchOutput_Completes()
+        {
+            WriteFile("setup.vbs", "WScript.Quit 0\n");
+            WritePackage("<installTask type='Vbs' fileName='setup.vbs'><preRun type='Command' command='head -c 200000 /dev/zero'/></installTask>");
+
+            System.Threading.Tasks.Task<int> run = System.Threading.Tasks.Task.Run(() => Run(TaskAction.Install));
+
+            Assert.Same(run, await System.Threading.Tasks.Task.WhenAny(run, System.Threading.Tasks.Task.Delay(60000)));
+            Assert.Equal(0, await run);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Microsoft.Win32;
 using Velvenor.NetEcm.Launcher;
@@ -58,6 +59,30 @@ namespace Velvenor.NetEcm.Launcher.Tests
 
             Assert.False(CreateRegistryManager().ReadRegistryValues(ref action, ref status, ref exitCode));
             Assert.Contains("invalid data in registry", File.ReadAllText(logFile));
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task LauncherEnvironment_ValueHoldingItsOwnName_IsExpandedOnce()
+        {
+            var environment = new LauncherEnvironment();
+            environment.SetEnvironmentVariable(LauncherEnvVarName.ProductName, "%ProductName% 2");
+
+            System.Threading.Tasks.Task<string> expand = System.Threading.Tasks.Task.Run(() => environment.Expand("echo %productname%"));
+
+            Assert.Same(expand, await System.Threading.Tasks.Task.WhenAny(expand, System.Threading.Tasks.Task.Delay(10000)));
+            Assert.Equal("echo %ProductName% 2", await expand);
+        }
+
+        [Fact]
+        public void Condition_ResourcesDifferingInCase_CountOnceInHashSet()
+        {
+            var conditions = new HashSet<Condition>
+            {
+                new Condition(ConditionType.Process, "Tool.exe", false),
+                new Condition(ConditionType.Process, "tool.EXE", false)
+            };
+
+            Assert.Single(conditions);
         }
 
         [Fact]
