@@ -72,15 +72,15 @@ namespace OpenProcessHandler
         }
 
         /// <summary>
-        /// Sends the text to another instance. The string goes as ANSI, with one byte more for the
-        /// terminating null, so cbData is Length + 1. dwData 3 is the tag this code sets on its
-        /// messages.
+        /// Sends the text to another instance. The string goes as ANSI, where a character may take
+        /// several bytes, with one byte more for the terminating null, so cbData is its ANSI byte
+        /// count + 1. dwData 3 is the tag this code sets on its messages.
         /// </summary>
         public bool SendMessageToHandle(string message, IntPtr handle)
         {
             CopyData copyData;
             copyData.dwData = new IntPtr(3);
-            copyData.cbData = message.Length + 1;
+            copyData.cbData = Encoding.Default.GetByteCount(message) + 1;
             copyData.lpData = message;
             return SendMessage(handle, WM_COPYDATA, IntPtr.Zero, ref copyData);
         }

@@ -23,12 +23,19 @@ namespace OpenProcessHandler
         private static int GetParentProcessID(int pid)
         {
             int id = 0;
-            // Queries WMI for the process's parent ID; this throws if the process has already
-            // exited.
-            using (ManagementObject obj = new ManagementObject("win32_process.handle='" + pid + "'"))
+            // Queries WMI for the process's parent ID; a process that has already exited has none
+            // and gives 0.
+            try
             {
-                obj.Get();
-                id = Convert.ToInt32(obj["ParentProcessId"]);
+                using (ManagementObject obj = new ManagementObject("win32_process.handle='" + pid + "'"))
+                {
+                    obj.Get();
+                    id = Convert.ToInt32(obj["ParentProcessId"]);
+                }
+            }
+            catch (ManagementException)
+            {
+                // Process already exited.
             }
             return id;
         }
@@ -39,24 +46,31 @@ namespace OpenProcessHandler
         /// </summary>
         private static void KillProcessTree(int pid)
         {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * From Win32_Process Where ParentProcessID=" + pid);
-            ManagementObjectCollection moc = searcher.Get();
-            foreach (ManagementObject mo in moc)
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * From Win32_Process Where ParentProcessID=" + pid))
+            using (ManagementObjectCollection moc = searcher.Get())
             {
-                KillProcessTree(Convert.ToInt32(mo["ProcessID"]));
+                foreach (ManagementObject mo in moc)
+                {
+                    using (mo)
+                    {
+                        KillProcessTree(Convert.ToInt32(mo["ProcessID"]));
+                    }
+                }
             }
 
             try
             {
-                Process proc = Process.GetProcessById(pid);
-                try
+                using (Process proc = Process.GetProcessById(pid))
                 {
-                    // Kill fails once the process has exited or access is denied; either way the
-                    // rest of the tree still proceeds.
-                    proc.Kill(); // Stop process if frozen, but ignore exception if no activity
-                    log.Debug(string.Format("Kill process '{0}' with id '{1}' successfully done", proc.ProcessName, proc.Id));
+                    try
+                    {
+                        // Kill fails once the process has exited or access is denied; either way
+                        // the rest of the tree still proceeds.
+                        proc.Kill(); // Stop process if frozen, but ignore exception if no activity
+                        log.Debug(string.Format("Kill process '{0}' with id '{1}' successfully done", proc.ProcessName, proc.Id));
+                    }
+                    catch (Exception){}//ignore if no activity
                 }
-                catch (Exception){}//ignore if no activity
             }
             catch (ArgumentException)
             {
@@ -98,6 +112,11 @@ namespace OpenProcessHandler
 
                     processIDsToKill.ForEach(x => KillCloseMethod.KillProcessTree(x));
                 }
+            }
+
+            foreach (Process process in processes)
+            {
+                process.Dispose();
             }
         }
     }

@@ -52,12 +52,17 @@ namespace OpenProcessHandler
         public void AddForbiddenProcessNames(List<string> processNames)
         {
             this.timer.Stop();
-            foreach (string processName in processNames)
+            // Stopping the timer does not wait for a running tick, so the list is locked while
+            // it changes and while a scan reads it.
+            lock (this.forbiddenProcessNames)
             {
-                // Duplicate names are ignored regardless of case.
-                if (!this.forbiddenProcessNames.Contains(processName, StringComparer.CurrentCultureIgnoreCase))
+                foreach (string processName in processNames)
                 {
-                    this.forbiddenProcessNames.Add(processName);
+                    // Duplicate names are ignored regardless of case.
+                    if (!this.forbiddenProcessNames.Contains(processName, StringComparer.CurrentCultureIgnoreCase))
+                    {
+                        this.forbiddenProcessNames.Add(processName);
+                    }
                 }
             }
             // Rescans at once so a newly added name shows up without waiting for the next tick.
@@ -75,10 +80,15 @@ namespace OpenProcessHandler
                 // Only processes in this user's session are closed; other users' instances are
                 // merely reported.
                 int currentSessionID = Process.GetCurrentProcess().SessionId;
-                var forbiddenProcessNamesInCurrentSession = Process.GetProcesses()
+                Process[] processes = Process.GetProcesses();
+                var forbiddenProcessNamesInCurrentSession = processes
                     .Where(p => this.forbiddenProcessNames.Contains(p.ProcessName, StringComparer.InvariantCultureIgnoreCase) && p.SessionId == currentSessionID)
                     .Select(x => x.ProcessName).Distinct();
                 this.closeProcessHandler.Close(forbiddenProcessNamesInCurrentSession);
+                foreach (Process process in processes)
+                {
+                    process.Dispose();
+                }
                 this.Execute();
             }
             else
@@ -96,7 +106,11 @@ namespace OpenProcessHandler
         private void Execute()
         {
             this.timer.Stop();
-            var forbiddenProcessesInfo = this.GetForbiddenRunningProcesses(this.forbiddenProcessNames);
+            ForbiddenProcessesInfo forbiddenProcessesInfo;
+            lock (this.forbiddenProcessNames)
+            {
+                forbiddenProcessesInfo = this.GetForbiddenRunningProcesses(this.forbiddenProcessNames);
+            }
             this.OnFinished(forbiddenProcessesInfo);
             this.timer.Start();
         }
@@ -115,7 +129,8 @@ namespace OpenProcessHandler
             ForbiddenProcessesInfo finishedEventArgs = new ForbiddenProcessesInfo();
 
             int currentSessionID = Process.GetCurrentProcess().SessionId;
-            var forbiddenProcessesByName = Process.GetProcesses()
+            Process[] processes = Process.GetProcesses();
+            var forbiddenProcessesByName = processes
                 .Where(p => processNames.Contains(p.ProcessName, StringComparer.InvariantCultureIgnoreCase));
             var forbiddenProcessesInCurrentSession = forbiddenProcessesByName.Where(p => p.SessionId == currentSessionID);
             var forbiddenProcessesInOtherSessions = forbiddenProcessesByName.Where(p => p.SessionId != currentSessionID);
@@ -151,11 +166,16 @@ namespace OpenProcessHandler
                 runningProcesses.Add(processInfo);
             }
 
-            // Distinct relies on ProcessInfo equality; without an override it compares references,
-            // so several instances can each stay in the list.
+            // Distinct relies on ProcessInfo equality, so several instances with the same details
+            // are listed once.
             this.runningProcesses = runningProcesses.Distinct().ToList();
             finishedEventArgs.RunningProcessesInCurrentSession = this.runningProcesses;
             finishedEventArgs.DoOtherUsersHaveForbiddenRunningProcesses = forbiddenProcessesInOtherSessions.Count() > 0;
+
+            foreach (Process process in processes)
+            {
+                process.Dispose();
+            }
 
             return finishedEventArgs;
         }

@@ -28,18 +28,20 @@ namespace OpenProcessHandler
 
         public void ForceApplicationDeploymentEvaluation()
         {
-            var managementClass = new ManagementClass(WMI_NAMESPACE_CCM_CLIENTSDK, CCM_APPLICATIONPOLICY_CLASS, null);
-            var methodParameters = managementClass.GetMethodParameters(CCM_APPLICATIONPOLICY_METHOD_EVALUATEALLPOLICIES);
-            // With IsEnforceAction true the evaluation also enforces, not just evaluates, the
-            // deployments.
-            methodParameters[CCM_APPLICATIONPOLICY_METHODPARAM_IS_ENFORCE_ACTION] = true;
-
             try
             {
-                // Only the start of the evaluation is awaited here; the client does the work
-                // later.
-                managementClass.InvokeMethod(CCM_APPLICATIONPOLICY_METHOD_EVALUATEALLPOLICIES, methodParameters, null);
-                log.Debug("Forced application deployment evaluation on SCCM client");
+                using (var managementClass = new ManagementClass(WMI_NAMESPACE_CCM_CLIENTSDK, CCM_APPLICATIONPOLICY_CLASS, null))
+                {
+                    var methodParameters = managementClass.GetMethodParameters(CCM_APPLICATIONPOLICY_METHOD_EVALUATEALLPOLICIES);
+                    // With IsEnforceAction true the evaluation also enforces, not just evaluates,
+                    // the deployments.
+                    methodParameters[CCM_APPLICATIONPOLICY_METHODPARAM_IS_ENFORCE_ACTION] = true;
+
+                    // Only the start of the evaluation is awaited here; the client does the work
+                    // later.
+                    managementClass.InvokeMethod(CCM_APPLICATIONPOLICY_METHOD_EVALUATEALLPOLICIES, methodParameters, null);
+                    log.Debug("Forced application deployment evaluation on SCCM client");
+                }
             }
             catch (Exception ex)
             {
@@ -73,16 +75,18 @@ namespace OpenProcessHandler
                 // are read again right before the call.
                 RefreshCcmApplicationEnforceData(ref ccmApp);
 
-                var managementClass = new ManagementClass(WMI_NAMESPACE_CCM_CLIENTSDK, CCM_APPLICATION_CLASS, null);
-                var methodParameters = managementClass.GetMethodParameters(methodName);
-                methodParameters[CCM_APPLICATION_METHODPARAM_ID] = ccmApp.ID;
-                methodParameters[CCM_APPLICATION_METHODPARAM_REVISION] = ccmApp.Revision;
-                methodParameters[CCM_APPLICATION_METHODPARAM_ISMACHINETARGET] = ccmApp.IsMachineTarget;
-
                 try
                 {
-                    managementClass.InvokeMethod(methodName, methodParameters, null);
-                    log.DebugFormat("Started method '{0}' for application '{1}', revision '{2}', ID '{3}'", methodName, ccmApp.Name, ccmApp.Revision, ccmApp.ID);
+                    using (var managementClass = new ManagementClass(WMI_NAMESPACE_CCM_CLIENTSDK, CCM_APPLICATION_CLASS, null))
+                    {
+                        var methodParameters = managementClass.GetMethodParameters(methodName);
+                        methodParameters[CCM_APPLICATION_METHODPARAM_ID] = ccmApp.ID;
+                        methodParameters[CCM_APPLICATION_METHODPARAM_REVISION] = ccmApp.Revision;
+                        methodParameters[CCM_APPLICATION_METHODPARAM_ISMACHINETARGET] = ccmApp.IsMachineTarget;
+
+                        managementClass.InvokeMethod(methodName, methodParameters, null);
+                        log.DebugFormat("Started method '{0}' for application '{1}', revision '{2}', ID '{3}'", methodName, ccmApp.Name, ccmApp.Revision, ccmApp.ID);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -104,88 +108,87 @@ namespace OpenProcessHandler
                 // The ID is escaped before it goes into the WQL string so a quote or backslash in
                 // it can't end the literal early.
                 var wmiQuery = new ObjectQuery(String.Format("SELECT * FROM {0} WHERE Id = '{1}'", CCM_APPLICATION_CLASS, EscapeWqlString(id)));
-                var searcher = new ManagementObjectSearcher(WMI_NAMESPACE_CCM_CLIENTSDK, wmiQuery.QueryString);
-
-                var results = searcher.Get();
-                foreach (ManagementObject wmiApplication in results)
+                using (var searcher = new ManagementObjectSearcher(WMI_NAMESPACE_CCM_CLIENTSDK, wmiQuery.QueryString))
+                using (var results = searcher.Get())
                 {
-                    if (ccmApp == null)
+                    foreach (ManagementObject wmiApplication in results)
                     {
-                        // Reloads the full instance, since lazy properties such as AppDTs may be
-                        // empty in query results.
-                        wmiApplication.Get();
-
-                        string name = (string)wmiApplication.Properties["Name"].Value;
-                        string revision = (string)wmiApplication.Properties[CCM_APPLICATION_METHODPARAM_REVISION].Value;
-                        bool isMachineTarget = (bool)wmiApplication.Properties[CCM_APPLICATION_METHODPARAM_ISMACHINETARGET].Value;
-                        log.DebugFormat("Found application. Name: '{0}', ID: '{1}'", name, id);
-                        log.Debug("Searching for matching deployment types to determine InstallAction...");
-
-                        var ccmInstallAction = CcmInstallAction.Unknown;
-                        bool isTriggeringDeploymentTypeFound = false;
-                        foreach (ManagementBaseObject wmiAppDeploymentType in (ManagementBaseObject[])wmiApplication.Properties["AppDTs"].Value)
+                        using (wmiApplication)
                         {
-                            string dtID = (string)wmiAppDeploymentType.Properties[CCM_APPLICATION_METHODPARAM_ID].Value;
+                            if (ccmApp == null)
+                            {
+                                // Reloads the full instance, since lazy properties such as AppDTs may be
+                                // empty in query results.
+                                wmiApplication.Get();
 
-                            var deploymentType = deploymentTypes.Where(x => x.ID.Equals(dtID, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
-                            if (deploymentType == null)
-                            {
-                                log.DebugFormat("DeploymentTypeID '{0}' was no match.", dtID);
-                            }
-                            else
-                            {
-                                log.DebugFormat("DeploymentTypeID '{0}' matches.", dtID);
-                                // Install wins over Uninstall: once any matching deployment type
-                                // says Install, a later Uninstall cannot replace it, but Install
-                                // can replace Uninstall.
-                                if (ccmInstallAction == CcmInstallAction.Unknown ||
-                                    (ccmInstallAction == CcmInstallAction.Uninstall && deploymentType.InstallAction == CcmInstallAction.Install))
+                                string name = (string)wmiApplication.Properties["Name"].Value;
+                                string revision = (string)wmiApplication.Properties[CCM_APPLICATION_METHODPARAM_REVISION].Value;
+                                bool isMachineTarget = (bool)wmiApplication.Properties[CCM_APPLICATION_METHODPARAM_ISMACHINETARGET].Value;
+                                log.DebugFormat("Found application. Name: '{0}', ID: '{1}'", name, id);
+                                log.Debug("Searching for matching deployment types to determine InstallAction...");
+
+                                var ccmInstallAction = CcmInstallAction.Unknown;
+                                bool isTriggeringDeploymentTypeFound = false;
+                                foreach (ManagementBaseObject wmiAppDeploymentType in (ManagementBaseObject[])wmiApplication.Properties["AppDTs"].Value)
                                 {
-                                    ccmInstallAction = deploymentType.InstallAction;
+                                    string dtID = (string)wmiAppDeploymentType.Properties[CCM_APPLICATION_METHODPARAM_ID].Value;
+
+                                    var deploymentType = deploymentTypes.Where(x => x.ID.Equals(dtID, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault();
+                                    if (deploymentType == null)
+                                    {
+                                        log.DebugFormat("DeploymentTypeID '{0}' was no match.", dtID);
+                                    }
+                                    else
+                                    {
+                                        log.DebugFormat("DeploymentTypeID '{0}' matches.", dtID);
+                                        // Install wins over Uninstall: once any matching deployment type
+                                        // says Install, a later Uninstall cannot replace it, but Install
+                                        // can replace Uninstall.
+                                        if (ccmInstallAction == CcmInstallAction.Unknown ||
+                                            (ccmInstallAction == CcmInstallAction.Uninstall && deploymentType.InstallAction == CcmInstallAction.Install))
+                                        {
+                                            ccmInstallAction = deploymentType.InstallAction;
+                                        }
+
+                                        if (triggeringDeploymentType != null && !isTriggeringDeploymentTypeFound)
+                                        {
+                                            isTriggeringDeploymentTypeFound = dtID.Equals(triggeringDeploymentType.ID, StringComparison.InvariantCultureIgnoreCase);
+                                        }
+                                    }
+
+                                    wmiAppDeploymentType.Dispose();
                                 }
 
-                                if (triggeringDeploymentType != null && !isTriggeringDeploymentTypeFound)
+                                if (ccmInstallAction == CcmInstallAction.Unknown)
                                 {
-                                    isTriggeringDeploymentTypeFound = dtID.Equals(triggeringDeploymentType.ID, StringComparison.InvariantCultureIgnoreCase);
+                                    // Fallback when none of the application's own deployment types
+                                    // matched: Install is assumed if any passed deployment type is
+                                    // Install.
+                                    if (deploymentTypes.Where(x => x.InstallAction == CcmInstallAction.Install).Count() > 0)
+                                    {
+                                        ccmInstallAction = CcmInstallAction.Install;
+                                        log.DebugFormat("One or more linked deployment types have InstallAction Install, so InstallAction Install is implicitly set for this application. Name: '{0}', ID: '{1}'", name, id);
+                                    }
+                                }
+
+                                if (ccmInstallAction == CcmInstallAction.Unknown)
+                                {
+                                    log.DebugFormat("Could not determine InstallAction for application. Name: '{0}', ID: '{1}'", name, id);
+                                }
+                                else
+                                {
+                                    log.DebugFormat("Application InstallAction is '{0}'", ccmInstallAction);
+
+                                    // The triggering deployment type is kept only when it is not among
+                                    // this application's types, so it is set just for apps that did not
+                                    // trigger the run.
+                                    var triggerDT = isTriggeringDeploymentTypeFound ? null : triggeringDeploymentType;
+                                    ccmApp = new CcmApplicationInfo() { ID = id, Name = name, Revision = revision, IsMachineTarget = isMachineTarget, InstallAction = ccmInstallAction, TriggeringDeploymentType = triggerDT };
                                 }
                             }
-
-                            wmiAppDeploymentType.Dispose();
-                        }
-
-                        if (ccmInstallAction == CcmInstallAction.Unknown)
-                        {
-                            // Fallback when none of the application's own deployment types
-                            // matched: Install is assumed if any passed deployment type is
-                            // Install.
-                            if (deploymentTypes.Where(x => x.InstallAction == CcmInstallAction.Install).Count() > 0)
-                            {
-                                ccmInstallAction = CcmInstallAction.Install;
-                                log.DebugFormat("One or more linked deployment types have InstallAction Install, so InstallAction Install is implicitly set for this application. Name: '{0}', ID: '{1}'", name, id);
-                            }
-                        }
-
-                        if (ccmInstallAction == CcmInstallAction.Unknown)
-                        {
-                            log.DebugFormat("Could not determine InstallAction for application. Name: '{0}', ID: '{1}'", name, id);
-                        }
-                        else
-                        {
-                            log.DebugFormat("Application InstallAction is '{0}'", ccmInstallAction);
-
-                            // The triggering deployment type is kept only when it is not among
-                            // this application's types, so it is set just for apps that did not
-                            // trigger the run.
-                            var triggerDT = isTriggeringDeploymentTypeFound ? null : triggeringDeploymentType;
-                            ccmApp = new CcmApplicationInfo() { ID = id, Name = name, Revision = revision, IsMachineTarget = isMachineTarget, InstallAction = ccmInstallAction, TriggeringDeploymentType = triggerDT };
                         }
                     }
-
-                    wmiApplication.Dispose();
                 }
-
-                results.Dispose();
-                searcher.Dispose();
             }
             catch (Exception ex)
             {
@@ -204,22 +207,21 @@ namespace OpenProcessHandler
             try
             {
                 var wmiQuery = new ObjectQuery(String.Format("SELECT * FROM {0} WHERE Id = '{1}'", CCM_APPLICATION_CLASS, EscapeWqlString(ccmApp.ID)));
-                var searcher = new ManagementObjectSearcher(WMI_NAMESPACE_CCM_CLIENTSDK, wmiQuery.QueryString);
-
-                var results = searcher.Get();
-                foreach (ManagementObject wmiApplication in results)
+                using (var searcher = new ManagementObjectSearcher(WMI_NAMESPACE_CCM_CLIENTSDK, wmiQuery.QueryString))
+                using (var results = searcher.Get())
                 {
-                    string revision = (string)wmiApplication.Properties[CCM_APPLICATION_METHODPARAM_REVISION].Value;
-                    bool isMachineTarget = (bool)wmiApplication.Properties[CCM_APPLICATION_METHODPARAM_ISMACHINETARGET].Value;
+                    foreach (ManagementObject wmiApplication in results)
+                    {
+                        using (wmiApplication)
+                        {
+                            string revision = (string)wmiApplication.Properties[CCM_APPLICATION_METHODPARAM_REVISION].Value;
+                            bool isMachineTarget = (bool)wmiApplication.Properties[CCM_APPLICATION_METHODPARAM_ISMACHINETARGET].Value;
 
-                    ccmApp.Revision = revision;
-                    ccmApp.IsMachineTarget = isMachineTarget;
-
-                    wmiApplication.Dispose();
+                            ccmApp.Revision = revision;
+                            ccmApp.IsMachineTarget = isMachineTarget;
+                        }
+                    }
                 }
-
-                results.Dispose();
-                searcher.Dispose();
             }
             catch (Exception ex)
             {

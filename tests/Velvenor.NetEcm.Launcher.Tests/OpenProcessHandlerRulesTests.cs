@@ -49,6 +49,26 @@ namespace Velvenor.NetEcm.Launcher.Tests
             Assert.Equal(1, timeouts);
         }
 
+        [Fact]
+        public void CcmDeploymentType_SameFieldsAndGroupIDsInOtherSets_EqualAndHashAlike()
+        {
+            var first = new CcmDeploymentType { ID = "DT_1", Name = "Setup", InstallAction = CcmInstallAction.Install, ApplicationGroupIDs = new HashSet<int> { 1, 2 } };
+            var second = new CcmDeploymentType { ID = "DT_1", Name = "Setup", InstallAction = CcmInstallAction.Install, ApplicationGroupIDs = new HashSet<int> { 2, 1 } };
+
+            Assert.Equal(first, second);
+            Assert.Equal(first.GetHashCode(), second.GetHashCode());
+        }
+
+        [Fact]
+        public void SccmClientHandler_WithoutManagementClient_LogsInsteadOfThrowing()
+        {
+            var handler = new SccmClientHandler();
+
+            Assert.Null(Record.Exception(() => handler.ForceApplicationDeploymentEvaluation()));
+            Assert.Null(Record.Exception(() => handler.ForceUnInstallApplication(
+                new CcmApplicationInfo { ID = "App_1", Name = "Tool", Revision = "1", InstallAction = CcmInstallAction.Install })));
+        }
+
         [Theory]
         [InlineData("install", "Install")]
         [InlineData("UNINSTALL", "Uninstall")]

@@ -104,12 +104,12 @@ namespace OpenProcessHandler.Models
         /// <returns>A hash code for the current object.</returns>
         public override int GetHashCode()
         {
-            // This throws when ID, Name or Revision is null.
+            // This throws when ID, Name or Revision is null. Like Equals, it ignores case.
             return
-                this.ID.GetHashCode() ^
+                System.StringComparer.CurrentCultureIgnoreCase.GetHashCode(this.ID) ^
                 this.InstallAction.GetHashCode() ^
-                this.Name.GetHashCode() ^
-                this.Revision.GetHashCode() ^
+                System.StringComparer.CurrentCultureIgnoreCase.GetHashCode(this.Name) ^
+                System.StringComparer.CurrentCultureIgnoreCase.GetHashCode(this.Revision) ^
                 this.IsMachineTarget.GetHashCode();
         }
 

@@ -61,13 +61,13 @@ namespace OpenProcessHandler.Models
                 return false;
             }
 
-            // HashSet.Equals compares references, so two deployment types are equal only when they
-            // share the same set object, not just the same IDs.
+            // The group ID sets are compared by their elements, so separate sets holding the same
+            // IDs are equal.
             return 
                 string.Compare(this.ID, nObj.ID, StringComparison.InvariantCultureIgnoreCase) == 0 &&
                 string.Compare(this.Name, nObj.Name, StringComparison.InvariantCultureIgnoreCase) == 0 &&
                 this.InstallAction == nObj.InstallAction &&
-                this.ApplicationGroupIDs.Equals(nObj.ApplicationGroupIDs);
+                this.ApplicationGroupIDs.SetEquals(nObj.ApplicationGroupIDs);
         }
 
         /// <summary>
@@ -76,13 +76,13 @@ namespace OpenProcessHandler.Models
         /// <returns>A hash code for the current object.</returns>
         public override int GetHashCode()
         {
-            // This throws when ID or Name is null. The default string hash is case-sensitive while
-            // Equals ignores case.
+            // This throws when ID or Name is null. Like Equals, it ignores case and takes the
+            // group IDs by their count, not by the set object.
             return
-                this.ID.GetHashCode() ^
-                this.Name.GetHashCode() ^
+                StringComparer.InvariantCultureIgnoreCase.GetHashCode(this.ID) ^
+                StringComparer.InvariantCultureIgnoreCase.GetHashCode(this.Name) ^
                 this.InstallAction.GetHashCode() ^
-                this.ApplicationGroupIDs.GetHashCode();
+                this.ApplicationGroupIDs.Count.GetHashCode();
         }
     }
 }

@@ -108,13 +108,12 @@ namespace OpenProcessHandler.Models
         /// <returns>A hash code for the current object.</returns>
         public override int GetHashCode()
         {
-            // This throws when any of the four parts is null, and the case-sensitive hash can
-            // differ for values that Equals treats as equal.
+            // Like Equals, this ignores case; a null part hashes as an empty one.
             return
-                ManufacturerName.GetHashCode() ^
-                ProductName.GetHashCode() ^
-                ProductVersion.GetHashCode() ^
-                PackageRevision.GetHashCode();
+                StringComparer.CurrentCultureIgnoreCase.GetHashCode(ManufacturerName ?? string.Empty) ^
+                StringComparer.CurrentCultureIgnoreCase.GetHashCode(ProductName ?? string.Empty) ^
+                StringComparer.CurrentCultureIgnoreCase.GetHashCode(ProductVersion ?? string.Empty) ^
+                StringComparer.CurrentCultureIgnoreCase.GetHashCode(PackageRevision ?? string.Empty);
         }
     }
 }

@@ -97,12 +97,12 @@ namespace OpenProcessHandler.Models
         /// <returns>A hash code for this instance, suitable for use in hashing algorithms and data structures like a hash table.</returns>
         public override int GetHashCode()
         {
-            // Null fields add 0 to the XOR, so a null field and an empty field hash differently
-            // even though both are treated as unset.
-            return (Name == null ? 0 : Name.GetHashCode())
-                ^ (ManufacturerName == null ? 0 : ManufacturerName.GetHashCode())
-                ^ (ProductName == null ? 0 : ProductName.GetHashCode())
-                ^ (Description == null ? 0 : Description.GetHashCode())
+            // Like Equals, the fields are hashed ignoring case. Null fields add 0 to the XOR, so a
+            // null field and an empty field hash differently.
+            return (Name == null ? 0 : StringComparer.CurrentCultureIgnoreCase.GetHashCode(Name))
+                ^ (ManufacturerName == null ? 0 : StringComparer.CurrentCultureIgnoreCase.GetHashCode(ManufacturerName))
+                ^ (ProductName == null ? 0 : StringComparer.CurrentCultureIgnoreCase.GetHashCode(ProductName))
+                ^ (Description == null ? 0 : StringComparer.CurrentCultureIgnoreCase.GetHashCode(Description))
                 ^ WaitingForClosing.GetHashCode();
         }
     }
