@@ -62,6 +62,9 @@ namespace Velvenor.NetEcm.Launcher
                             registryHelper);
 
                         exitCode = launcher.Exec(args);
+                        // Released before the mutex is disposed, so the next launcher does not find
+                        // it abandoned.
+                        mutex.ReleaseMutex();
                     }
                     else
                     {
