@@ -32,16 +32,16 @@ namespace Velvenor.NetEcm.Launcher.Core
             TaskAction lastTaskAction = TaskAction.Unknown;
             TaskStatus lastTaskStatus = TaskStatus.None;
             int lastExitCode = 0;
-            bool flag = false;
+            bool createLocalCopy = false;
             TaskStatus taskStatus = TaskStatus.None;
-            int num = 0;
-            bool flag2 = this.registryManager.ReadRegistryValues(ref lastTaskAction, ref lastTaskStatus, ref lastExitCode, ref flag);
-            if (flag2)
+            int errorExitCode = 0;
+            bool success = this.registryManager.ReadRegistryValues(ref lastTaskAction, ref lastTaskStatus, ref lastExitCode, ref createLocalCopy);
+            if (success)
             {
                 // A resume is allowed only after an earlier uninstall, or after an install that at
                 // least finished its main run.
-                flag2 = (lastTaskAction == TaskAction.Uninstall || (lastTaskAction == TaskAction.Install && (lastTaskStatus == TaskStatus.RunCompleted || lastTaskStatus == TaskStatus.PostRunCompleted)));
-                if (flag2)
+                success = (lastTaskAction == TaskAction.Uninstall || (lastTaskAction == TaskAction.Install && (lastTaskStatus == TaskStatus.RunCompleted || lastTaskStatus == TaskStatus.PostRunCompleted)));
+                if (success)
                 {
                     // A finished install starts a fresh uninstall from the first step.
                     if (lastTaskAction == TaskAction.Install && (lastTaskStatus == TaskStatus.RunCompleted || lastTaskStatus == TaskStatus.PostRunCompleted))
@@ -49,53 +49,53 @@ namespace Velvenor.NetEcm.Launcher.Core
                         lastTaskAction = TaskAction.Uninstall;
                         lastTaskStatus = TaskStatus.None;
                     }
-                    bool flag3 = false;
-                    IEnumerable<string> enumerable = from x in this.uninstallTaskInfo.Conditions
+                    bool isOpenProcess = false;
+                    IEnumerable<string> blacklist = from x in this.uninstallTaskInfo.Conditions
                                                      where x.ConditionType == ConditionType.Process && !x.Allowed
                                                      select x.Resource;
                     // Conditions are checked only when the uninstall has not fully completed. A
                     // run that already completed skips them.
                     if (lastTaskAction == TaskAction.Uninstall && (lastTaskStatus != TaskStatus.PostRunCompleted))
                     {
-                        IEnumerable<ConditionCheckResult> enumerable2 = base.CheckConditions(this.uninstallTaskInfo.Conditions);
-                        flag3 = ((from x in enumerable2
+                        IEnumerable<ConditionCheckResult> checkResults = base.CheckConditions(this.uninstallTaskInfo.Conditions);
+                        isOpenProcess = ((from x in checkResults
                                   where x.Condition.ConditionType == ConditionType.Process && !x.Condition.Allowed && !x.Complied
                                   select x).Count() > 0);
                         // Every condition must be met; an empty list counts as passing.
-                        flag2 = (enumerable2.Count() == 0 || enumerable2.Where(x => x.Complied).Count() == enumerable2.Count());
+                        success = (checkResults.Count() == 0 || checkResults.Where(x => x.Complied).Count() == checkResults.Count());
                     }
                     else
                     {
                         this.taskLogger.Info("checking conditions will be ignored, because the install process has already been performed successfully");
                     }
-                    if (flag2)
+                    if (success)
                     {
                         // Blocked programs are locked only while steps actually run, and unlocked
                         // afterwards.
-                        bool flag4 = lastTaskAction == TaskAction.Uninstall && (lastTaskStatus != TaskStatus.PostRunCompleted);
-                        if (flag4)
+                        bool isLockApplicationExecution = lastTaskAction == TaskAction.Uninstall && (lastTaskStatus != TaskStatus.PostRunCompleted);
+                        if (isLockApplicationExecution)
                         {
-                            this.applicationExecutionHandler.LockApplicationExecution(enumerable);
+                            this.applicationExecutionHandler.LockApplicationExecution(blacklist);
                         }
-                        string text = this.packageDirectory;
+                        string workDir = this.packageDirectory;
                         // When a local copy was recorded, it is used as the working directory if
                         // it still exists. Otherwise the package directory is used.
-                        if (flag)
+                        if (createLocalCopy)
                         {
-                            string workingDirectory = GetWorkingDirectory(flag);
+                            string workingDirectory = GetWorkingDirectory(createLocalCopy);
                             if (Directory.Exists(workingDirectory))
                             {
-                                text = workingDirectory;
+                                workDir = workingDirectory;
                             }
                             else
                             {
                                 taskLogger.Warn("local copy directory not found, use package directory as default", string.Format("localCopyDirectory='{0}' packageDirectory='{1}'", workingDirectory, packageDirectory));
                             }
                         }
-                        launcherEnvironment.SetEnvironmentVariable(LauncherEnvVarName.WorkDir, text);
+                        launcherEnvironment.SetEnvironmentVariable(LauncherEnvVarName.WorkDir, workDir);
                         // The process working directory follows WorkDir so relative paths inside
                         // scripts resolve the same way.
-                        Environment.CurrentDirectory = text;
+                        Environment.CurrentDirectory = workDir;
 
                         // Steps are skipped when the stored status shows they already finished.
                         // The comparison relies on the order of the TaskStatus values.
@@ -104,8 +104,8 @@ namespace Velvenor.NetEcm.Launcher.Core
                             if (uninstallTaskInfo.PreRunProcess != null)
                             {
                                 taskLogger.Info("exec pre-run process");
-                                num = uninstallTaskInfo.PreRunProcess.Exec(launcherEnvironment, taskLogger);
-                                flag2 = uninstallTaskInfo.PreRunProcess.ValidateExitCode(num, taskLogger);
+                                errorExitCode = uninstallTaskInfo.PreRunProcess.Exec(launcherEnvironment, taskLogger);
+                                success = uninstallTaskInfo.PreRunProcess.ValidateExitCode(errorExitCode, taskLogger);
                             }
                             else
                             {
@@ -116,7 +116,7 @@ namespace Velvenor.NetEcm.Launcher.Core
                         {
                             taskLogger.Info("pre-run process already processed, skip pre-run process");
                         }
-                        if (flag2)
+                        if (success)
                         {
                             taskStatus = TaskStatus.PreRunCompleted;
 
@@ -126,7 +126,7 @@ namespace Velvenor.NetEcm.Launcher.Core
 
                                 lastExitCode = uninstallTaskInfo.UninstallProcess.Exec(launcherEnvironment, taskLogger);
 
-                                flag2 = uninstallTaskInfo.UninstallProcess.ValidateExitCode(lastExitCode, taskLogger);
+                                success = uninstallTaskInfo.UninstallProcess.ValidateExitCode(lastExitCode, taskLogger);
 
                                 // Records the step so a rerun after this point skips the
                                 // uninstall.
@@ -137,7 +137,7 @@ namespace Velvenor.NetEcm.Launcher.Core
                                 taskLogger.Info("uninstall process already processed, skip uninstall process");
                             }
 
-                            if (flag2)
+                            if (success)
                             {
                                 taskStatus = TaskStatus.RunCompleted;
 
@@ -146,8 +146,8 @@ namespace Velvenor.NetEcm.Launcher.Core
                                     if (uninstallTaskInfo.PostRunProcess != null)
                                     {
                                         taskLogger.Info("exec post-run process");
-                                        num = uninstallTaskInfo.PostRunProcess.Exec(launcherEnvironment, taskLogger);
-                                        flag2 = uninstallTaskInfo.PostRunProcess.ValidateExitCode(num, taskLogger);
+                                        errorExitCode = uninstallTaskInfo.PostRunProcess.Exec(launcherEnvironment, taskLogger);
+                                        success = uninstallTaskInfo.PostRunProcess.ValidateExitCode(errorExitCode, taskLogger);
                                     }
                                     else
                                     {
@@ -160,21 +160,21 @@ namespace Velvenor.NetEcm.Launcher.Core
                                     taskLogger.Info("post-run process already processed, skip post-run process");
                                 }
 
-                                if (flag2)
+                                if (success)
                                 {
                                     // Full success returns the uninstall exit code, not the
                                     // post-run code.
                                     taskStatus = TaskStatus.PostRunCompleted;
                                     lastTaskStatus = taskStatus;
-                                    num = lastExitCode;
-                                    if (flag)
+                                    errorExitCode = lastExitCode;
+                                    if (createLocalCopy)
                                     {
-                                        string workingDirectory2 = GetWorkingDirectory(flag);
-                                        taskLogger.Info("delete local copy", string.Format("path='{0}'", workingDirectory2));
-                                        DeleteDirectory(workingDirectory2);
+                                        string localCopyDirectory = GetWorkingDirectory(createLocalCopy);
+                                        taskLogger.Info("delete local copy", string.Format("path='{0}'", localCopyDirectory));
+                                        DeleteDirectory(localCopyDirectory);
                                         // Cleared so the registry no longer points to the deleted
                                         // copy.
-                                        flag = false;
+                                        createLocalCopy = false;
                                     }
                                     else
                                     {
@@ -190,52 +190,48 @@ namespace Velvenor.NetEcm.Launcher.Core
                             {
                                 taskLogger.Error("perform uninstall process failed");
                                 // Returns the failing uninstall code. A pre-run or post-run
-                                // failure instead returns that step's code held in num.
-                                num = lastExitCode;
+                                // failure instead returns that step's code held in errorExitCode.
+                                errorExitCode = lastExitCode;
                             }
                         }
                         else
                         {
                             taskLogger.Error("perform preRun process failed");
                         }
-                        if (flag4)
+                        if (isLockApplicationExecution)
                         {
-                            this.applicationExecutionHandler.UnlockApplicationExecution(enumerable);
+                            this.applicationExecutionHandler.UnlockApplicationExecution(blacklist);
                         }
                     }
                     else
                     {
                         taskLogger.Error("check conditions failed");
-                        num = 99906;
-                        if (flag3)
+                        errorExitCode = ExitCode.ERROR_WHILE_CHECKING_CONDITIONS;
+                        if (isOpenProcess)
                         {
                             // Offers handling of the blocking programs only when a process
                             // condition was the cause.
-                            openProcessHandler.ManageProcesses(metadataInfo, enumerable);
+                            openProcessHandler.ManageProcesses(metadataInfo, blacklist);
                         }
                     }
 
                     // Written on both success and failure, so the next run resumes from
                     // lastTaskStatus.
-                    registryManager.WriteRegistryValues(flag2, flag, lastTaskAction, lastTaskStatus, lastExitCode);
+                    registryManager.WriteRegistryValues(success, createLocalCopy, lastTaskAction, lastTaskStatus, lastExitCode);
                 }
                 else
                 {
-                    string arg = string.Format("{0}='{1}' {2}='{3}'", new object[]
-                    {
-                        "LastAction",
-                        lastTaskAction,
-                        "LastTaskStatus",
-                        lastTaskStatus
-                    });
-                    taskLogger.Error("invalid restore informations", arg);
-                    num = 99905;
+                    string args = string.Format("{0}='{1}' {2}='{3}'",
+                        "LastAction", lastTaskAction,
+                        "LastTaskStatus", lastTaskStatus);
+                    taskLogger.Error("invalid restore informations", args);
+                    errorExitCode = ExitCode.ERROR_INVALID_RESTORE_INFORMATIONS;
                 }
             }
             else
             {
                 taskLogger.Error("read data from registry failed");
-                num = 99909;
+                errorExitCode = ExitCode.ERROR_READING_DATA_FROM_REGISTRY;
             }
             // Hardware inventory and the common log run whatever the outcome, including failed
             // registry reads.
@@ -249,10 +245,10 @@ namespace Velvenor.NetEcm.Launcher.Core
                 taskLogger.Info("perform HW-Inv not enabled");
             }
 
-            WriteCommonLog(flag2);
+            WriteCommonLog(success);
 
-            taskLogger.Info("end uninstall task", string.Format("exitCode='{0}'", num));
-            return num;
+            taskLogger.Info("end uninstall task", string.Format("exitCode='{0}'", errorExitCode));
+            return errorExitCode;
         }
     }
 }
