@@ -128,7 +128,7 @@ namespace Velvenor.NetEcm.Launcher.Core
             catch (Exception e)
             {
                 taskLogger.Error("msi-install process failed", e.Message);
-                result = 99908;
+                result = ExitCode.ERROR_WHILE_RUNNING_PROCESS;
             }
             return result;
         }

@@ -70,13 +70,13 @@ namespace Velvenor.NetEcm.Launcher.Core
                 }
             }
 
-            string TheString = ret.ToString();
-            if (TheString.EndsWith(@";"))
+            string text = ret.ToString();
+            if (text.EndsWith(@";"))
             {
-                TheString = TheString.Substring(0, TheString.Length - 1);
+                text = text.Substring(0, text.Length - 1);
             }
 
-            return TheString;
+            return text;
         }
 
         public override int Exec(ILauncherEnvironment launcherEnvironment, TaskLogger taskLogger)
@@ -85,12 +85,12 @@ namespace Velvenor.NetEcm.Launcher.Core
 
             try
             {
-                string TheString = ConvertToString(launcherEnvironment, patches);
+                string argumentPatches = ConvertToString(launcherEnvironment, patches);
 
                 // The log file placeholder stays unexpanded until Expand runs on the whole
                 // argument string below. The UI level formatter output goes between the patches
                 // and the log switch.
-                string arguments = string.Format("/update \"{0}\" {2} /l*v \"{1}\" /norestart", TheString,
+                string arguments = string.Format("/update \"{0}\" {2} /l*v \"{1}\" /norestart", argumentPatches,
                     @"${GetLogFileName('MSP')}", UserInterfaceLevelFormatter.ToString(userInterfaceLevel));
 
                 ProcessStartInfo psi = new ProcessStartInfo();
@@ -114,7 +114,7 @@ namespace Velvenor.NetEcm.Launcher.Core
                 taskLogger.Error("apply updates failed", ex.Message);
                 // This fixed code stands for a launch failure; it must stay out of every success
                 // set, or a failed start would pass validation.
-                ret = 99908;
+                ret = ExitCode.ERROR_WHILE_RUNNING_PROCESS;
             }
 
             return ret;

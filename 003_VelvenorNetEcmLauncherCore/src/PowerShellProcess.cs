@@ -88,7 +88,7 @@ namespace Velvenor.NetEcm.Launcher.Core
                 taskLogger.Error("script process failed", ex.Message);
                 // Launch errors are returned as this fixed code rather than thrown, so callers
                 // validate it like any real exit code.
-                ret = 99908;
+                ret = ExitCode.ERROR_WHILE_RUNNING_PROCESS;
             }
 
             return ret;

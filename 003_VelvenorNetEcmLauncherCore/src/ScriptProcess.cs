@@ -49,14 +49,14 @@ namespace Velvenor.NetEcm.Launcher.Core
             int result = 0;
             try
             {
-                string text = launcherEnvironment.Expand(fileName);
-                if (!Path.IsPathRooted(text))
+                string filePath = launcherEnvironment.Expand(fileName);
+                if (!Path.IsPathRooted(filePath))
                 {
                     // Relative script paths are resolved against WorkDir.
-                    text = Path.Combine(launcherEnvironment[LauncherEnvVarName.WorkDir], text);
+                    filePath = Path.Combine(launcherEnvironment[LauncherEnvVarName.WorkDir], filePath);
                 }
                 ProcessStartInfo psi = new ProcessStartInfo();
-                psi.FileName = text;
+                psi.FileName = filePath;
                 psi.Arguments = launcherEnvironment.Expand(this.arguments);
                 psi.WindowStyle = this.config.RunInHiddenMode ? ProcessWindowStyle.Hidden : ProcessWindowStyle.Normal;
 
@@ -74,7 +74,7 @@ namespace Velvenor.NetEcm.Launcher.Core
             catch (Exception e)
             {
                 taskLogger.Error("script process failed", e.Message);
-                result = 99908;
+                result = ExitCode.ERROR_WHILE_RUNNING_PROCESS;
             }
             return result;
         }

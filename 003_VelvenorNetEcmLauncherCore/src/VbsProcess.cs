@@ -86,7 +86,7 @@ namespace Velvenor.NetEcm.Launcher.Core
                 taskLogger.Error("script process failed", ex.Message);
                 // As with the other processes, launch errors become this fixed code instead of an
                 // exception.
-                ret = 99908;
+                ret = ExitCode.ERROR_WHILE_RUNNING_PROCESS;
             }
 
             return ret;
