@@ -97,8 +97,8 @@ namespace Velvenor.NetEcm.Launcher.Core
         /// </summary>
         private static string ReadMetadataInfoElement(XElement element, string elementName, bool required = true)
         {
-            XElement TheElement = element.Element(elementName);
-            if (TheElement == null)
+            XElement valueElement = element.Element(elementName);
+            if (valueElement == null)
             {
                 if (required)
                 {
@@ -111,26 +111,24 @@ namespace Velvenor.NetEcm.Launcher.Core
             }
 
 
-            string TheValue = ReadAttributeFromElement(TheElement, ATTRIBUTE_NAME_VALUE);
-
-            return TheValue;
+            return ReadAttributeFromElement(valueElement, ATTRIBUTE_NAME_VALUE);
         }
 
         private static MetadataInfo ReadMetadataInfo(XElement element)
         {
-            string TheManufacturer = ReadMetadataInfoElement(element, ELEMENT_NAME_MANUFACTURER, true);
-            string TheProductName = ReadMetadataInfoElement(element, ELEMENT_NAME_PRODUCTNAME, true);
-            string TheVersion = ReadMetadataInfoElement(element, ELEMENT_NAME_VERSION, true);
-            string ThePackageVersion = ReadMetadataInfoElement(element, ELEMENT_NAME_PACKAGEVERSION, true);
-            string TheConfigurationName = ReadMetadataInfoElement(element, ELEMENT_NAME_CONFIGURATION_NAME, false);
+            string manufacturer = ReadMetadataInfoElement(element, ELEMENT_NAME_MANUFACTURER, true);
+            string productName = ReadMetadataInfoElement(element, ELEMENT_NAME_PRODUCTNAME, true);
+            string version = ReadMetadataInfoElement(element, ELEMENT_NAME_VERSION, true);
+            string packageVersion = ReadMetadataInfoElement(element, ELEMENT_NAME_PACKAGEVERSION, true);
+            string configurationName = ReadMetadataInfoElement(element, ELEMENT_NAME_CONFIGURATION_NAME, false);
             // Installation type must be P, V, Physical or Virtual in any case. Any other value
             // throws here, so the whole read fails.
-            InstallationType TheInstallationType = InstallationCharacterFormatter.Parse(ReadMetadataInfoElement(element, ELEMENT_NAME_INSTALLATION_TYPE, true));
-            string TheLanguage = ReadMetadataInfoElement(element, ELEMENT_NAME_LANGUAGE, true);
-            string TheArchitecture = ReadMetadataInfoElement(element, ELEMENT_NAME_ARCHITECTURE, true);
+            InstallationType installationType = InstallationCharacterFormatter.Parse(ReadMetadataInfoElement(element, ELEMENT_NAME_INSTALLATION_TYPE, true));
+            string language = ReadMetadataInfoElement(element, ELEMENT_NAME_LANGUAGE, true);
+            string architecture = ReadMetadataInfoElement(element, ELEMENT_NAME_ARCHITECTURE, true);
 
-            MetadataInfo ret = new MetadataInfo(TheManufacturer, TheProductName, TheVersion, ThePackageVersion,
-                TheConfigurationName, TheInstallationType, TheLanguage, TheArchitecture);
+            MetadataInfo ret = new MetadataInfo(manufacturer, productName, version, packageVersion,
+                configurationName, installationType, language, architecture);
 
             return ret;
         }
@@ -232,14 +230,14 @@ namespace Velvenor.NetEcm.Launcher.Core
             {
                 foreach (XElement e in root.Elements())
                 {
-                    string sConditiontType = ReadAttributeFromElement(e, ATTRIBUTE_NAME_TYPE);
+                    string sConditionType = ReadAttributeFromElement(e, ATTRIBUTE_NAME_TYPE);
                     string sResource = ReadAttributeFromElement(e, ATTRIBUTE_NAME_RESOURCE);
                     string sAllowed = ReadAttributeFromElement(e, ATTRIBUTE_NAME_ALLOWED);
 
-                    ConditionType conditiontType = (ConditionType)Enum.Parse(typeof(ConditionType), sConditiontType, true);
+                    ConditionType conditionType = (ConditionType)Enum.Parse(typeof(ConditionType), sConditionType, true);
                     bool allowed = Convert.ToBoolean(sAllowed);
 
-                    Condition condition = new Condition(conditiontType, sResource, allowed);
+                    Condition condition = new Condition(conditionType, sResource, allowed);
                     ret.Add(condition);
                 }
             }
@@ -314,14 +312,14 @@ namespace Velvenor.NetEcm.Launcher.Core
         private static AbstractProcess ReadPreRunProcess(TaskAction taskAction, XElement element,
             LauncherAppConfig launcherAppConfig)
         {
-            XElement TheElement = element.Element(ELEMENT_NAME_PRERUN);
-            if (TheElement != null)
+            XElement preRunElement = element.Element(ELEMENT_NAME_PRERUN);
+            if (preRunElement != null)
             {
-                string type = ReadAttributeFromElement(TheElement, ATTRIBUTE_NAME_TYPE);
+                string type = ReadAttributeFromElement(preRunElement, ATTRIBUTE_NAME_TYPE);
                 ProcessType processType = (ProcessType)Enum.Parse(typeof(ProcessType), type, true);
                 if (allowedProcessTypes.Contains(processType))
                 {
-                    AbstractProcess ret = ReadProcess(processType, taskAction, TheElement, launcherAppConfig);
+                    AbstractProcess ret = ReadProcess(processType, taskAction, preRunElement, launcherAppConfig);
 
                     return ret;
                 }
@@ -341,14 +339,14 @@ namespace Velvenor.NetEcm.Launcher.Core
         private static AbstractProcess ReadPostRunProcess(TaskAction taskAction, XElement element,
             LauncherAppConfig launcherAppConfig)
         {
-            XElement TheElement = element.Element(ELEMENT_NAME_POSTRUN);
-            if (TheElement != null)
+            XElement postRunElement = element.Element(ELEMENT_NAME_POSTRUN);
+            if (postRunElement != null)
             {
-                string type = ReadAttributeFromElement(TheElement, ATTRIBUTE_NAME_TYPE);
+                string type = ReadAttributeFromElement(postRunElement, ATTRIBUTE_NAME_TYPE);
                 ProcessType processType = (ProcessType)Enum.Parse(typeof(ProcessType), type, true);
                 if (allowedProcessTypes.Contains(processType))
                 {
-                    AbstractProcess ret = ReadProcess(processType, taskAction, TheElement, launcherAppConfig);
+                    AbstractProcess ret = ReadProcess(processType, taskAction, postRunElement, launcherAppConfig);
 
                     return ret;
                 }
@@ -503,13 +501,13 @@ namespace Velvenor.NetEcm.Launcher.Core
                     {
                         XDocument document = XDocument.Load(reader);
 
-                        MetadataInfo TheMetadata = null;
+                        MetadataInfo metadata = null;
                         // A document without a root element makes Load throw first, and that is
                         // caught below like any other error.
                         XElement metadataElement = document.Root.Element(ELEMENT_NAME_METADATA);
                         if (metadataElement != null)
                         {
-                            TheMetadata = ReadMetadataInfo(metadataElement);
+                            metadata = ReadMetadataInfo(metadataElement);
 
                         }
                         else
@@ -537,7 +535,7 @@ namespace Velvenor.NetEcm.Launcher.Core
                             uninstallTask = ReadUninstallTask(uninstalltaskElement, launcherAppConfig);
                         }
 
-                        PackageConfig ret = new PackageConfig(TheMetadata, installTask, uninstallTask);
+                        PackageConfig ret = new PackageConfig(metadata, installTask, uninstallTask);
 
                         return ret;
 
