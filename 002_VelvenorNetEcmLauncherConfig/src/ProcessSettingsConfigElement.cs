@@ -14,11 +14,8 @@ namespace Velvenor.NetEcm.Launcher.Config
             get { return (MsiProcessConfigElement) this["msiProcess"]; }
         }
 
-        /// <summary>
-        /// The property name differs from the XML name. Only "scriptProcess" matters in the file.
-        /// </summary>
         [ConfigurationProperty("scriptProcess", IsRequired = true)]
-        public ScriptProcessConfigElement ScirptProcess
+        public ScriptProcessConfigElement ScriptProcess
         {
             get { return (ScriptProcessConfigElement) this["scriptProcess"]; }
         }

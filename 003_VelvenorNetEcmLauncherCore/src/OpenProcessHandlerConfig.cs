@@ -25,21 +25,21 @@ namespace Velvenor.NetEcm.Launcher.Core
 			private set;
 		}
 
-		public OpenProcessHandlerConfig(bool enabled, int timeout, string processManagmentApplication)
+		public OpenProcessHandlerConfig(bool enabled, int timeout, string processManagementApplication)
 		{
 			if (enabled)
 			{
 				// A negative timeout is treated as 0 when enabled; when disabled, values are
 				// stored unchecked.
 				if (timeout < 0) timeout = 0; 
-				if (string.IsNullOrEmpty(processManagmentApplication))
+				if (string.IsNullOrEmpty(processManagementApplication))
 				{
 					throw new ArgumentException("processManagmentApplication required");
 				}
 			}
 			Enabled = enabled;
 			Timeout = timeout;
-			ProcessManagementApplication = processManagmentApplication;
+			ProcessManagementApplication = processManagementApplication;
 		}
 	}
 }

@@ -20,13 +20,13 @@ namespace Velvenor.NetEcm.Launcher.Core
             internal set;
         }
 
-        public UninstallTaskInfo UnistallTaskInfo
+        public UninstallTaskInfo UninstallTaskInfo
         {
             get;
             internal set;
         }
 
-        public PackageConfig(MetadataInfo metadataInfo, InstallTaskInfo installTaskInfo, UninstallTaskInfo unistallTaskInfo)
+        public PackageConfig(MetadataInfo metadataInfo, InstallTaskInfo installTaskInfo, UninstallTaskInfo uninstallTaskInfo)
         {
             if (metadataInfo == null)
             {
@@ -39,7 +39,7 @@ namespace Velvenor.NetEcm.Launcher.Core
             MetadataInfo = metadataInfo;
             InstallTaskInfo = installTaskInfo;
             // A null value here makes TaskFactory pick the empty uninstall task.
-            UnistallTaskInfo = unistallTaskInfo;
+            UninstallTaskInfo = uninstallTaskInfo;
         }
     }
 }

@@ -16,9 +16,9 @@ namespace Velvenor.NetEcm.Launcher.Core
                 case TaskAction.Uninstall:
                     // A package without uninstall info still yields a task, so Uninstall never
                     // returns null for a valid action.
-                    if (packageConfig.UnistallTaskInfo != null)
+                    if (packageConfig.UninstallTaskInfo != null)
                     {
-                        return new UninstallTask(taskAction, packageDirectory, launcherAppConfig, packageConfig.MetadataInfo, packageConfig.UnistallTaskInfo, registryHelper, applicationExecutionHandler, openProcessHandler);
+                        return new UninstallTask(taskAction, packageDirectory, launcherAppConfig, packageConfig.MetadataInfo, packageConfig.UninstallTaskInfo, registryHelper, applicationExecutionHandler, openProcessHandler);
                     }
                     return new EmptyUninstallTask(taskAction, packageDirectory, launcherAppConfig, packageConfig.MetadataInfo, registryHelper, applicationExecutionHandler, openProcessHandler);
                 default:

@@ -62,7 +62,7 @@ namespace Velvenor.NetEcm.Launcher
 
                 // Script settings differ from the other process kinds: there is no program file,
                 // and the hidden-mode flag is a nested element rather than an attribute.
-                ScriptProcessConfigElement scriptProcessElement = configSection.ProcessSettings.ScirptProcess;
+                ScriptProcessConfigElement scriptProcessElement = configSection.ProcessSettings.ScriptProcess;
                 // Select is lazy. The exit-code sequence is enumerated only when the config object
                 // walks it, which may be after this method returns.
                 var scriptProcessConfig = new ScriptProcessConfig(
