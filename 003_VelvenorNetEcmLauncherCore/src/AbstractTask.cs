@@ -208,7 +208,7 @@ namespace Velvenor.NetEcm.Launcher.Core
                     string processName = Path.GetFileNameWithoutExtension(condition.Resource);
                     // The query is deferred, so each Count() below enumerates the snapshot again;
                     // the log line and the returned result are computed separately.
-                    System.Collections.Generic.IEnumerable<System.Diagnostics.Process> processes =
+                    IEnumerable<Process> processes =
                         Process.GetProcesses().Where(x => x.ProcessName.Equals(processName,
                             StringComparison.CurrentCultureIgnoreCase));
                     if (condition.Allowed)
@@ -379,8 +379,8 @@ namespace Velvenor.NetEcm.Launcher.Core
             if (!success)
             {
                 sb.Append(sep);
-                string msg = !string.IsNullOrEmpty(taskLogger.Last1Text)
-                    ? string.Format("{0} ({1})", taskLogger.LastText, taskLogger.Last1Text)
+                string msg = !string.IsNullOrEmpty(taskLogger.PreviousText)
+                    ? string.Format("{0} ({1})", taskLogger.LastText, taskLogger.PreviousText)
                     : taskLogger.LastText;
                 sb.Append(msg);
             }

@@ -151,12 +151,10 @@ namespace Velvenor.NetEcm.Launcher.Core
 		/// </summary>
 		private static bool CheckHandleEnvironmentVariableProgramFiles86()
 		{
-			int folderX64 =
-				System.IO.Directory.Exists(Environment.GetEnvironmentVariable("SYSTEMDRIVE") + @"\Program Files (x86)")
-					? 1
-					: 0;
+			bool folderX86Exists =
+				System.IO.Directory.Exists(Environment.GetEnvironmentVariable("SYSTEMDRIVE") + @"\Program Files (x86)");
 			bool is32BitProcess = IntPtr.Size == 4;
-			bool virtualProgramFilesX86 = folderX64 == 0 && is32BitProcess;
+			bool virtualProgramFilesX86 = !folderX86Exists && is32BitProcess;
 			return virtualProgramFilesX86;
 		}
 

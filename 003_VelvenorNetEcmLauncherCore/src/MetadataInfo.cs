@@ -105,25 +105,25 @@ namespace Velvenor.NetEcm.Launcher.Core
         /// </summary>
         public override string ToString()
         {
-            char value = '_';
+            char separator = '_';
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(Manufacturer);
-            stringBuilder.Append(value);
+            stringBuilder.Append(separator);
             stringBuilder.Append(ProductName);
-            stringBuilder.Append(value);
+            stringBuilder.Append(separator);
             stringBuilder.Append(Version);
-            stringBuilder.Append(value);
+            stringBuilder.Append(separator);
             stringBuilder.Append(PackageVersion);
-            stringBuilder.Append(value);
+            stringBuilder.Append(separator);
             if (!string.IsNullOrEmpty(ConfigurationName))
             {
                 stringBuilder.Append(ConfigurationName);
-                stringBuilder.Append(value);
+                stringBuilder.Append(separator);
             }
             stringBuilder.Append(InstallationCharacterFormatter.ToString(InstallationType));
-            stringBuilder.Append(value);
+            stringBuilder.Append(separator);
             stringBuilder.Append(this.Language);
-            stringBuilder.Append(value);
+            stringBuilder.Append(separator);
             stringBuilder.Append(this.Architecture);
             return stringBuilder.ToString();
         }

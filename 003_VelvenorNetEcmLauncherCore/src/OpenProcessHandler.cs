@@ -199,9 +199,9 @@ namespace Velvenor.NetEcm.Launcher.Core
 
 				// CreateProcessAsUser needs a primary token, so the queried token is duplicated as
 				// one; the queried handle is closed whether or not duplication succeeds.
-				bool bImpersonatePlugin = DuplicateTokenEx(userToken, TOKEN_ASSIGN_PRIMARY | TOKEN_DUPLICATE | TOKEN_QUERY, ref sa, (int)SecurityImpersonationLevel.SecurityIdentification, (int)TokenType.TokenPrimary, ref primaryToken);
+				bool bDuplicated = DuplicateTokenEx(userToken, TOKEN_ASSIGN_PRIMARY | TOKEN_DUPLICATE | TOKEN_QUERY, ref sa, (int)SecurityImpersonationLevel.SecurityIdentification, (int)TokenType.TokenPrimary, ref primaryToken);
 			  CloseHandle(userToken);
-			  if (!bImpersonatePlugin)
+			  if (!bDuplicated)
 			  {
 				  log.ErrorFormat("Get user token failed: Converting impersonation token into primary token failed with error code {0}", Marshal.GetLastWin32Error());
 			  }
@@ -394,10 +394,10 @@ namespace Velvenor.NetEcm.Launcher.Core
 			bool retVal = false;
 			// Success is only assumed from creating the object; any failure, including an
 			// unregistered ProgID, counts as no task sequence.
-			Type obj_type = Type.GetTypeFromProgID("Microsoft.SMS.TSEnvironment");
+			Type tsEnvironmentType = Type.GetTypeFromProgID("Microsoft.SMS.TSEnvironment");
 			try
 			{
-				object obj = Activator.CreateInstance(obj_type);
+				Activator.CreateInstance(tsEnvironmentType);
 				retVal = true;
 			}
 			catch (Exception)

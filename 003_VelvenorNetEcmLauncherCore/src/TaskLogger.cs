@@ -13,7 +13,7 @@ namespace Velvenor.NetEcm.Launcher.Core
         private string fileName = null;
         public string LogFile => this.fileName;
         public string LastText { get;private set; }
-        public string Last1Text { get; private set; }
+        public string PreviousText { get; private set; }
 
         public TaskLogger(string fileName)
         {
@@ -55,13 +55,13 @@ namespace Velvenor.NetEcm.Launcher.Core
         }
 
         /// <summary>
-        /// Shifts the previous error into Last1Text before storing the new one. This happens even
+        /// Shifts the previous error into PreviousText before storing the new one. This happens even
         /// when there are no arguments, which stores an empty text.
         /// </summary>
         public void Error(params string[] args)
         {
             string text = string.Join("; ", args);
-            Last1Text = LastText;
+            PreviousText = LastText;
             LastText = text;
 
             Log(LogLevel.Error, args);

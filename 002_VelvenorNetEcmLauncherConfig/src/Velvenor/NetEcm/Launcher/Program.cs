@@ -70,7 +70,7 @@ namespace Velvenor.NetEcm.Launcher
                     {
                         // The mutex is held for the whole of Exec, so this branch is taken for any
                         // start that overlaps a running launch.
-                        exitCode = (int)ExitCode.ERROR_ANOTHER_INSTANCE_ALREADY_RUNNING;
+                        exitCode = ExitCode.ERROR_ANOTHER_INSTANCE_ALREADY_RUNNING;
                         log.Error("Another instance already running");
                     }
                 }
@@ -82,18 +82,18 @@ namespace Velvenor.NetEcm.Launcher
                 // error as unexpected.
                 if (ex.Message.Contains(appGuid))
                 {
-                    exitCode = (int)ExitCode.ERROR_ANOTHER_INSTANCE_ALREADY_RUNNING;
+                    exitCode = ExitCode.ERROR_ANOTHER_INSTANCE_ALREADY_RUNNING;
                     log.Error("Another instance already running", ex);
                 }
                 else
                 {
-                    exitCode = (int)ExitCode.UNEXPECTED_ERROR;
+                    exitCode = ExitCode.UNEXPECTED_ERROR;
                     log.Error("Unexpected error", ex);
                 }
             }
             catch (Exception ex)
             {
-                exitCode = (int)ExitCode.UNEXPECTED_ERROR;
+                exitCode = ExitCode.UNEXPECTED_ERROR;
                 log.Error("Unexpected error", ex);
             }
 
