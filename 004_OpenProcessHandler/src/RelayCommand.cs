@@ -12,7 +12,7 @@ namespace OpenProcessHandler
         #region private members
 
         private readonly Action<object> execute;
-        private readonly Predicate<object> canExectue;
+        private readonly Predicate<object> canExecute;
         private EventHandler internalCanExecuteChanged;
 
         #endregion
@@ -32,7 +32,7 @@ namespace OpenProcessHandler
             }
 
             this.execute = execute;
-            this.canExectue = canExecute;
+            this.canExecute = canExecute;
         }
 
         #endregion
@@ -41,7 +41,7 @@ namespace OpenProcessHandler
 
         public bool CanExecute(object parameter)
         {
-            return canExectue == null || canExectue(parameter);
+            return canExecute == null || canExecute(parameter);
         }
 
         /// <summary>
@@ -72,7 +72,7 @@ namespace OpenProcessHandler
         /// </summary>
         public void RaiseCanExecuteChanged()
         {
-            if (canExectue != null)
+            if (canExecute != null)
             {
                 this.OnCanExecuteChanged();
             }

@@ -120,16 +120,16 @@ namespace OpenProcessHandler.Models
         public static CcmInstallAction ParseInstallAction(string installAction)
         {
             // Any other text, such as "Repair", gives Unknown. Null input throws.
-            CcmInstallAction ra = CcmInstallAction.Unknown;
+            CcmInstallAction result = CcmInstallAction.Unknown;
             if (installAction.Equals("Install", System.StringComparison.InvariantCultureIgnoreCase))
             {
-                ra = CcmInstallAction.Install;
+                result = CcmInstallAction.Install;
             }
             else if (installAction.Equals("Uninstall", System.StringComparison.InvariantCultureIgnoreCase))
             {
-                ra = CcmInstallAction.Uninstall;
+                result = CcmInstallAction.Uninstall;
             }
-            return ra;
+            return result;
         }
     }
 }
