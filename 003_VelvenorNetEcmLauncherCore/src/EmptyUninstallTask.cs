@@ -26,7 +26,7 @@ namespace Velvenor.NetEcm.Launcher.Core
 
         public override int Exec()
         {
-            int exitCode = 0;
+            int exitCode = ExitCode.SUCCESS;
             log.InfoFormat("No uninstallTask config found, close by exitCode '{0}'", exitCode);
             taskLogger.Info("no uninstallTask config found", string.Format("exitCode='{0}'", exitCode));
             return exitCode;
